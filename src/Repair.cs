@@ -38,12 +38,12 @@ internal class Repair {
       return false;
     }
     static string Target(string root,string p){
-      // The trailing backslash keeps a sibling folder such as "Launcher2" from passing the prefix
+      // The trailing separator keeps a sibling folder such as "Launcher2" from passing the prefix
       // check for "Launcher".
-      var rel=Path.GetFullPath(root).TrimEnd('\\')+"\\"; var full=Path.GetFullPath(Path.Combine(rel,p.Replace('/','\\')));
+      var rel=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar; var full=Path.GetFullPath(Path.Combine(rel,p.Replace('/',Path.DirectorySeparatorChar)));
       if(!full.StartsWith(rel,StringComparison.OrdinalIgnoreCase)) throw new Exception("Đường dẫn không hợp lệ.");
       // Also stop planted directory junctions inside the selected game folder.
-      var cur=rel.TrimEnd('\\'); if((File.GetAttributes(cur) & FileAttributes.ReparsePoint)!=0) throw new Exception("Không hỗ trợ thư mục liên kết.");
+      var cur=rel.TrimEnd(Path.DirectorySeparatorChar); if((File.GetAttributes(cur) & FileAttributes.ReparsePoint)!=0) throw new Exception("Không hỗ trợ thư mục liên kết.");
       // Each existing segment is checked for a reparse point, since a link can send writes outside
       // the root even when the string prefix check passes.
       foreach(var part in p.Split(new char[]{'/'})){ cur=Path.Combine(cur,part); if((File.Exists(cur)||Directory.Exists(cur))&&(File.GetAttributes(cur)&FileAttributes.ReparsePoint)!=0) throw new Exception("Không hỗ trợ thư mục liên kết."); }
@@ -100,12 +100,12 @@ internal class Repair {
       foreach(var p in Process.GetProcessesByName("TelriTor Test Launcher")) using(p) {
         // Only a launcher running from this Root blocks the repair. If its module path cannot be
         // read, its location is unknown and the run stops.
-        try{ if(p.MainModule.FileName.StartsWith(Root+"\\",StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Hãy đóng launcher của bộ game này rồi bấm sửa lại."); }
+        try{ if(p.MainModule.FileName.StartsWith(Root+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Hãy đóng launcher của bộ game này rồi bấm sửa lại."); }
         catch(Win32Exception){ throw new Exception("Không kiểm tra được launcher đang chạy. Hãy đóng launcher rồi thử lại."); }
       }
     }
     static void Run(string selected,bool start){
-      var chosen=Path.GetFullPath(selected).TrimEnd('\\');
+      var chosen=Path.GetFullPath(selected).TrimEnd(Path.DirectorySeparatorChar);
       Root=Path.GetFileName(chosen).Equals("Launcher",StringComparison.OrdinalIgnoreCase)?chosen:Path.Combine(chosen,"Launcher");
       if(!Directory.Exists(Root)||Root.IndexOf("DaldeZa",StringComparison.OrdinalIgnoreCase)>=0) throw new Exception("Hãy chọn đúng thư mục game TellaRo có thư mục Launcher bên trong.");
       Target(Root,".launcher-repair"); Cache=Path.Combine(Root,".launcher-repair"); Directory.CreateDirectory(Cache);
