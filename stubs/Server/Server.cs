@@ -17,7 +17,7 @@ public class Server {
     static JavaScriptSerializer J = new JavaScriptSerializer { MaxJsonLength = 500000 };
     static Dictionary<string,object> Trust = (Dictionary<string,object>)J.DeserializeObject(Resource("trust.json"));
     /// <summary>The gzip of each published file, by the SHA-256 of that gzip.</summary>
-    public static Dictionary<string,byte[]> Gzips = new Dictionary<string,byte[]>();
+    static Dictionary<string,byte[]> Gzips = new Dictionary<string,byte[]>();
     static string Resource(string name){ using(var r=new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream(name))) return r.ReadToEnd(); }
     static string Hash(byte[] b){ using(var h=SHA256.Create()) return BitConverter.ToString(h.ComputeHash(b)).Replace("-","").ToLowerInvariant(); }
     /// <summary>The manifest of every file under folder, paths relative and '/'-separated.</summary>
