@@ -1,5 +1,4 @@
 using System;
-using System.Security;
 using System.Windows.Forms;
 using System.IO;
 using System.Net;
@@ -120,13 +119,13 @@ internal class Repair {
         var manifestVersion=new Version(S(manifest,"version")); if(manifestVersion<new Version(1,4,64)) throw new Exception("Bản máy chủ cũ hơn bản khôi phục tối thiểu.");
         var oldPath=Target(Root,"TelriTor Test Launcher.exe");
         if(File.Exists(oldPath)){Version cur; if(Version.TryParse(FileVersionInfo.GetVersionInfo(oldPath).ProductVersion,out cur)&&new Version(cur.Major,cur.Minor,Math.Max(0,cur.Build))>manifestVersion) throw new Exception("Máy chủ trả bản cũ hơn launcher hiện có. Không hạ phiên bản.");}
-        foreach(var f in files){ var d=f; if(!Good(Target(Root,S(d,"path")),d)) broken.Add(d); }
-        int n=0; foreach(var f in broken){ var d=f; Say("Tải tệp "+(++n)+"/"+broken.Count+": "+S(d,"path")+" — bản "+S(manifest,"version")); Fetch(d); }
+        foreach(var d in files){ if(!Good(Target(Root,S(d,"path")),d)) broken.Add(d); }
+        int n=0; foreach(var d in broken){ Say("Tải tệp "+(++n)+"/"+broken.Count+": "+S(d,"path")+" — bản "+S(manifest,"version")); Fetch(d); }
         // Checked again because the downloads can take long and the launcher may have been started
         // meanwhile.
         NoRunning();
         Say("Đã tải đủ, đang đồng bộ launcher…");
-        foreach(var f in broken){ var d=f; var target=Target(Root,S(d,"path")); Directory.CreateDirectory(Path.GetDirectoryName(target));
+        foreach(var d in broken){ var target=Target(Root,S(d,"path")); Directory.CreateDirectory(Path.GetDirectoryName(target));
           // Fetch returns the cached file without downloading if it is still good. The temp file
           // sits beside the target so the swap stays on one volume.
           var temp=target+".repair-part"; Target(Root,S(d,"path")+".repair-part"); File.Copy(Fetch(d),temp,true);
@@ -134,11 +133,11 @@ internal class Repair {
           // Retried because the target can be briefly locked by another process.
           Retry(delegate{ if(File.Exists(target)) File.Replace(temp,target,null); else File.Move(temp,target); }); }
         // Every file is checked, not only the replaced ones.
-        foreach(var f in files){ var d=f; if(!Good(Target(Root,S(d,"path")),d)) throw new Exception("Bộ launcher còn thiếu tệp. Hãy bấm sửa lại."); }
+        foreach(var d in files){ if(!Good(Target(Root,S(d,"path")),d)) throw new Exception("Bộ launcher còn thiếu tệp. Hãy bấm sửa lại."); }
         var updateDir=Target(Root,".launcher-update"); Directory.CreateDirectory(updateDir);
         // Cached files are deleted only after all files verify in place, so a failed run keeps its
         // downloads for the next attempt.
-        foreach(var f in files){ var d=f; var raw=Target(Cache,S(d,"sha256")); if(File.Exists(raw)) File.Delete(raw); }
+        foreach(var d in files){ var raw=Target(Cache,S(d,"sha256")); if(File.Exists(raw)) File.Delete(raw); }
         File.Delete(manifestPath);
         Say("Đã đồng bộ đầy đủ launcher "+S(manifest,"version")+". Không thay đổi dữ liệu game hoặc tài khoản đã lưu.");
         if(start){
