@@ -39,10 +39,10 @@ internal class Repair {
     static string Target(string root,string p){
       // The trailing separator keeps a sibling folder such as "Launcher2" from passing the prefix
       // check for "Launcher".
-      var rel=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar; var full=Path.GetFullPath(Path.Combine(rel,p.Replace('/',Path.DirectorySeparatorChar)));
-      if(!full.StartsWith(rel,StringComparison.OrdinalIgnoreCase)) throw new Exception("Đường dẫn không hợp lệ.");
+      var rootPrefix=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar; var full=Path.GetFullPath(Path.Combine(rootPrefix,p.Replace('/',Path.DirectorySeparatorChar)));
+      if(!full.StartsWith(rootPrefix,StringComparison.OrdinalIgnoreCase)) throw new Exception("Đường dẫn không hợp lệ.");
       // Also stop planted directory junctions inside the selected game folder.
-      var cur=rel.TrimEnd(Path.DirectorySeparatorChar); if((File.GetAttributes(cur) & FileAttributes.ReparsePoint)!=0) throw new Exception("Không hỗ trợ thư mục liên kết.");
+      var cur=rootPrefix.TrimEnd(Path.DirectorySeparatorChar); if((File.GetAttributes(cur) & FileAttributes.ReparsePoint)!=0) throw new Exception("Không hỗ trợ thư mục liên kết.");
       // Each existing segment is checked for a reparse point, since a link can send writes outside
       // the root even when the string prefix check passes.
       foreach(var part in p.Split(new char[]{'/'})){ cur=Path.Combine(cur,part); if((File.Exists(cur)||Directory.Exists(cur))&&(File.GetAttributes(cur)&FileAttributes.ReparsePoint)!=0) throw new Exception("Không hỗ trợ thư mục liên kết."); }
@@ -111,7 +111,7 @@ internal class Repair {
       NoRunning();
       // FileShare.None makes a second run fail to open the lock; it is held until result.json is
       // written.
-      using(var lock0=new FileStream(Target(Cache,"repair.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){
+      using(var repairLock=new FileStream(Target(Cache,"repair.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){
         var manifestPath=Target(Cache,"latest.json"); Say("Đang kiểm tra bản launcher trên máy chủ…");
         Retry(delegate{Download(S(Trust,"baseUrl")+"/latest.json",manifestPath,400000);});
         var manifest=Manifest(File.ReadAllText(manifestPath,Encoding.UTF8)); var files=((object[])manifest["files"]).Select(Obj).ToArray();
